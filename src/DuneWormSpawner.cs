@@ -363,10 +363,11 @@ public class DuneWormSpawner : MonoBehaviour {
         float behind = Random.Range(0f, DustBehind);
 
         // behind is drawn between 0 and DustBehind (-30 by default), so it is zero or negative and
-        // subtracting it moves the particle forward along the heading. Only cosine is used, so
-        // particles spread sideways on a line, not around a disc.
-        Vector3d dustPosition = wormPosition - behindDirection * behind;
+        // adding it moves the particle back along the heading. The angle and radius spread the
+        // particles over a disc round that point.
+        Vector3d dustPosition = wormPosition + behindDirection * behind;
         dustPosition += sideDirection * (Mathf.Cos(angle) * radius);
+        dustPosition += behindDirection * (Mathf.Sin(angle) * radius);
         dustPosition = ProjectToGround(dustPosition, wormBody);
 
         dustObject.transform.position = dustPosition;
@@ -401,8 +402,7 @@ public class DuneWormSpawner : MonoBehaviour {
         {
             dustSpawnTimer = 0f;
             // At most one particle is added per interval, and never more than DustCount are alive.
-            // Each new particle creates a new Material, and that Material is not destroyed along
-            // with its object.
+            // Each new particle creates a new Material, which is destroyed along with its object.
             if (dustCloud.Count < DustCount)
             {
                 SpawnDustParticle(wormPosition);
@@ -421,6 +421,7 @@ public class DuneWormSpawner : MonoBehaviour {
 
             if (Time.time - dust.SpawnTime >= dust.Lifetime)
             {
+                UnityEngine.Object.Destroy(dust.Object.GetComponent<Renderer>().material);
                 UnityEngine.Object.Destroy(dust.Object);
                 dustCloud.RemoveAt(i);
                 continue;
@@ -441,6 +442,7 @@ public class DuneWormSpawner : MonoBehaviour {
         {
             if (dust != null && dust.Object != null)
             {
+                UnityEngine.Object.Destroy(dust.Object.GetComponent<Renderer>().material);
                 UnityEngine.Object.Destroy(dust.Object);
             }
         }
@@ -517,10 +519,9 @@ public class DuneWormSpawner : MonoBehaviour {
             }
             wormDirection.Normalize();
 
-            // escapeTarget is a straight tangent point, while the path is re-projected to the
-            // ground every frame. The arrival test below allows 5 m, so on curved or rough ground
-            // the worm may not get that close and the straight run may not end.
-            escapeTarget = position + wormDirection * EscapeDistance;
+            // The path is re-projected to the ground every frame, so escapeTarget is put on the
+            // ground too, where the worm comes within the 5 m that the arrival test below allows.
+            escapeTarget = ProjectToGround(position + wormDirection * EscapeDistance, wormBody);
             hasEscapeTarget = true;
 
             Debug.Log("[DuneWorm] Direction locked at " + distanceToTarget.ToString("F0") + " m. Entering straight run.");

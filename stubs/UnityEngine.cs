@@ -311,6 +311,8 @@ namespace UnityEngine
 
         public static float Cos(float f) => (float)Math.Cos(f);
 
+        public static float Sin(float f) => (float)Math.Sin(f);
+
         public static float Clamp01(float value) => Math.Clamp(value, 0f, 1f);
     }
 
@@ -329,7 +331,7 @@ namespace UnityEngine
                 float z = Range(-1f, 1f);
                 float angle = Range(0f, 2f * Mathf.PI);
                 float r = Mathf.Sqrt(1f - z * z);
-                return new Vector3(r * Mathf.Cos(angle), r * (float)Math.Sin(angle), z);
+                return new Vector3(r * Mathf.Cos(angle), r * Mathf.Sin(angle), z);
             }
         }
     }

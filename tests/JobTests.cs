@@ -1,33 +1,64 @@
 // Each of DuneWorm's jobs, run through the example's own flight scene and frames.
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 // The stand-in for the game keeps its state in statics.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class JobTests : IDisposable
 {
+    // The repository's root stands for the game's folder: it holds the shipped GameData/DuneWorm.
+    private static readonly string repository = FindRepository();
+
     private readonly StringWriter log = new StringWriter();
     private readonly TextWriter console = Console.Out;
+    private string game;
 
     public JobTests()
     {
         Console.SetOut(log);
-        // The repository's root stands for the game's folder: it holds the shipped GameData/DuneWorm.
-        string root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "GameData", "DuneWorm")))
-        {
-            root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-        }
-        KSPUtil.ApplicationRootPath = root;
+        KSPUtil.ApplicationRootPath = repository;
     }
 
     public void Dispose()
     {
         Flight.End();
         Console.SetOut(console);
+        if (game != null)
+            Directory.Delete(game, true);
+    }
+
+    private static string FindRepository()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "GameData", "DuneWorm")))
+        {
+            root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+        }
+        return root;
+    }
+
+    // A game folder of the test's own: the shipped art, and a settings.cfg with these lines (none
+    // where they are null).
+    private void Game(string settings, bool dustTexture = true)
+    {
+        game ??= Directory.CreateTempSubdirectory("DuneWorm").FullName;
+        string shipped = Path.Combine(repository, "GameData", "DuneWorm");
+        string mod = Path.Combine(game, "GameData", "DuneWorm");
+        if (Directory.Exists(mod))
+            Directory.Delete(mod, true);
+        foreach (string file in dustTexture ? new[] { "Models/worm.mu", "Textures/dust.png" } : new[] { "Models/worm.mu" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(mod, file)));
+            File.Copy(Path.Combine(shipped, file), Path.Combine(mod, file));
+        }
+        if (settings != null)
+            File.WriteAllText(Path.Combine(mod, "settings.cfg"), "DUNE_WORM_SETTINGS\n{\n" + settings + "\n}\n");
+        KSPUtil.ApplicationRootPath = game;
     }
 
     private static void Run(double seconds)
@@ -61,5 +92,65 @@ public class JobTests : IDisposable
         Vector3 toVessel = (Flight.Vessel.transform.position - worm.position).normalized;
         Assert.True(Vector3.Dot(worm.forward, toVessel) > 0.99f);
         Assert.NotEmpty(Flight.Dust);
+    }
+
+    [Fact]
+    public void EscapeEndsEscapeDistanceBeyondTheLockPoint()
+    {
+        Flight.Start("Duna", 100);
+        Flight.Step(KeyCode.N);
+        GameObject worm = Flight.Worm;
+        Vector3? lockPoint = null;
+        Vector3 last = default;
+        for (int frame = 0; frame < 20000 && worm != null; frame++)
+        {
+            last = worm.transform.position;
+            if (lockPoint == null && log.ToString().Contains("[DuneWorm] Direction locked"))
+                lockPoint = last;
+            Flight.Step();
+        }
+
+        Assert.Contains("[DuneWorm] Straight run complete. Despawning.", log.ToString());
+        Assert.DoesNotContain("more than 10 km", log.ToString());
+        Assert.InRange(Vector3d.Distance(last, lockPoint.Value), 4990, 5005);
+        Assert.Equal(3, Flight.Vessel.parts.Count);
+    }
+
+    [Fact]
+    public void DustLiesOnTheGroundBehindAndRoundTheWormFacingTheCameraAndGoesWithItsMaterials()
+    {
+        // A worm that stays put, so that each quad's offset from it is where it was put.
+        Game("wormSpeed = 0");
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Run(12);
+
+        Transform worm = Flight.Worm.transform;
+        Vector3 camera = FlightCamera.fetch.mainCamera.transform.position;
+        GameObject[] dust = Flight.Dust;
+        Assert.InRange(dust.Length, 400, 512);
+        foreach (GameObject quad in dust)
+        {
+            Assert.InRange(Altitude(quad.transform.position), -0.1, 0.1);
+            Assert.InRange(quad.transform.localScale.x, 20f, 40f);
+            Assert.True(Vector3.Dot(quad.transform.forward, (camera - quad.transform.position).normalized) > 0.999f);
+        }
+        float[] along = dust.Select(quad => Vector3.Dot(quad.transform.position - worm.position, worm.forward)).ToArray();
+        float[] across = dust.Select(quad => Vector3.Dot(quad.transform.position - worm.position, worm.right)).ToArray();
+        Assert.True(along.Average() < -5f);
+        Assert.True(along.Max() - along.Min() > 60f && across.Max() - across.Min() > 60f);
+
+        // The vessel goes more than 10 km away, and the worm with its cloud.
+        Flight.Vessel.transform.position = Flight.Body.GetWorldSurfacePosition(0, 90, 0);
+        Flight.Step();
+        Assert.Empty(Flight.Dust);
+        Assert.Empty(Object.FindObjectsOfType<Material>());
+
+        Game(null, dustTexture: false);
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Run(1);
+        Assert.Contains("Warning: [DuneWorm] Dust texture not found: DuneWorm/Textures/dust", log.ToString());
+        Assert.Empty(Flight.Dust);
     }
 }
