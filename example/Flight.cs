@@ -18,14 +18,14 @@ public static class Flight
     public static Vessel Vessel { get; private set; }
 
     // A flight at latitude 0, longitude 0, altitude metres above the ground, with its addons
-    // started. What an earlier flight left is cleared first.
+    // started. An earlier flight is ended first, and what it left cleared.
     public static void Start(string bodyName = "Duna", double altitude = 0)
     {
+        End();
         foreach (Object leftover in Object.FindObjectsOfType<Object>())
         {
             Object.Destroy(leftover);
         }
-        addons.Clear();
         HighLogic.LoadedSceneIsFlight = true;
         Time.time = 0f;
         Time.timeScale = 1f;

@@ -153,4 +153,111 @@ public class JobTests : IDisposable
         Assert.Contains("Warning: [DuneWorm] Dust texture not found: DuneWorm/Textures/dust", log.ToString());
         Assert.Empty(Flight.Dust);
     }
+
+    [Fact]
+    public void SettingsSetTheKeyInAnyCaseAndTheDistanceElseWarnOrKeepTheDefaults()
+    {
+        Game("summonKey = m\nspawnDistance = 1000");
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Assert.Null(Flight.Worm);
+        Flight.Step(KeyCode.M);
+        Assert.InRange(WormDistance(), 990, 1000);
+
+        Game("summonKey = NoSuchKey\nspawnDistance = far");
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Assert.Contains("Warning: [DuneWorm] Invalid summonKey: NoSuchKey", log.ToString());
+        Assert.InRange(WormDistance(), 5590, 5600);
+
+        Game(null);
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Assert.Contains("Warning: [DuneWorm] settings.cfg not found. Using defaults.", log.ToString());
+        Assert.InRange(WormDistance(), 5590, 5600);
+    }
+
+    [Fact]
+    public void SummonOnlyLogsASecondPressAndSpawnsNothingOutsideFlightOrWithoutTheModel()
+    {
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Flight.Step(KeyCode.N);
+        Assert.Contains("[DuneWorm] Worm already active.", log.ToString());
+        Assert.Single(Object.FindObjectsOfType<GameObject>(), o => o.name == "DuneWorm");
+
+        Flight.Start("Duna");
+        HighLogic.LoadedSceneIsFlight = false;
+        Flight.Step(KeyCode.N);
+        Assert.Null(Flight.Worm);
+
+        Game("wormModelPath = DuneWorm/Models/none");
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Assert.Contains("Error: [DuneWorm] Model not found: DuneWorm/Models/none", log.ToString());
+        Assert.Null(Flight.Worm);
+    }
+
+    [Fact]
+    public void AutomaticSpawnRollsOnceEachIntervalOfUnpausedTimeAtDunaOnly()
+    {
+        Game("automaticSpawnInterval = 10\nautomaticSpawnChance = 1");
+        Flight.Start("Kerbin");
+        Run(30);
+        Assert.Null(Flight.Worm);
+
+        Flight.Start("Duna");
+        Run(5);
+        Time.timeScale = 0f;
+        Run(20);
+        Time.timeScale = 1f;
+        Run(4.9);
+        Assert.Null(Flight.Worm);
+        Run(0.2);
+        Assert.Contains("[DuneWorm] Automatic spawn triggered.", log.ToString());
+        Assert.NotNull(Flight.Worm);
+
+        Game("automaticSpawnInterval = 10\nautomaticSpawnChance = 0");
+        Flight.Start("Duna");
+        Run(10.1);
+        Assert.Contains("[DuneWorm] Automatic spawn failed the chance roll.", log.ToString());
+        Assert.Null(Flight.Worm);
+    }
+
+    [Fact]
+    public void CatchExplodesEveryPartOfTheVesselAndTheWormGoes()
+    {
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Run(200);
+
+        string text = log.ToString();
+        Assert.InRange(text.IndexOf("[DuneWorm] Direction locked"), 0, text.IndexOf("[DuneWorm] VESSEL CAUGHT!"));
+        Assert.Empty(Flight.Vessel.parts);
+        Assert.True(Flight.Vessel == null && FlightGlobals.ActiveVessel == null);
+        Assert.Null(Flight.Worm);
+        Assert.Empty(Flight.Dust);
+    }
+
+    [Fact]
+    public void AWormMoreThan10KmFromTheVesselGoesInItsFirstFrame()
+    {
+        Game("spawnDistance = 12000");
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Assert.Contains("[DuneWorm] Vessel is more than 10 km away. Despawning.", log.ToString());
+        Assert.Null(Flight.Worm);
+    }
+
+    [Fact]
+    public void LeavingTheFlightSceneTakesTheWormAndItsDust()
+    {
+        Flight.Start("Duna");
+        Flight.Step(KeyCode.N);
+        Run(1);
+        Assert.NotEmpty(Flight.Dust);
+        Flight.End();
+        Assert.Null(Flight.Worm);
+        Assert.Empty(Flight.Dust);
+    }
 }
