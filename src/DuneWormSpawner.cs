@@ -214,8 +214,8 @@ public class DuneWormSpawner : MonoBehaviour {
         wormBody = vessel.mainBody;
 
         // Pick a direction on the planet's surface (tangent to the ground at the vessel).
-        Vector3 randomDir = UnityEngine.Random.onUnitSphere;
-        Vector3 planetNormal = (Vector3)(vessel.GetWorldPos3D() - wormBody.position);
+        Vector3 randomDir = Random.onUnitSphere;
+        Vector3 planetNormal = vessel.GetWorldPos3D() - wormBody.position;
         planetNormal.Normalize();
 
         // Remove the component that lies along the outward normal so the spawn
@@ -270,7 +270,7 @@ public class DuneWormSpawner : MonoBehaviour {
         // the direction. The random spawn direction is reused in that case.
         if (surfaceDir.sqrMagnitude < 0.001)
         {
-            surfaceDir = (Vector3d)randomDir;
+            surfaceDir = randomDir;
         }
 
         wormDirection = surfaceDir.normalized;
@@ -389,7 +389,7 @@ public class DuneWormSpawner : MonoBehaviour {
 
         if (wormObject != null)
         {
-            SpawnDustParticle((Vector3d)wormObject.transform.position);
+            SpawnDustParticle(wormObject.transform.position);
         }
     }
 
@@ -515,7 +515,7 @@ public class DuneWormSpawner : MonoBehaviour {
             wormDirection = GetSurfaceDirection(toTarget, position);
             if (wormDirection.sqrMagnitude < 0.001)
             {
-                wormDirection = (Vector3d)wormObject.transform.forward;
+                wormDirection = wormObject.transform.forward;
             }
             wormDirection.Normalize();
 
